@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using JalvaDor.Model;
-using JalvaDor.Util;
 
 namespace JalvaDor.DB
 {

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using JalvaDor.Model;
-using JalvaDor.Util;
 using System.Data.SQLite;
 using System.Data.Common;
 

@@ -147,7 +147,7 @@ namespace JalvaDor.RabbitMQ
         /// <summary>
         /// 链接阻塞事件
         /// </summary>
-        private void ConnectionBlockedEventHandler(IConnection sender, global::RabbitMQ.Client.Events.ConnectionBlockedEventArgs args)
+        private void ConnectionBlockedEventHandler(object sender, global::RabbitMQ.Client.Events.ConnectionBlockedEventArgs args)
         {
             Debug.Debug.Fatal("RabbitMQ 消息阻塞,链接被禁用!"+args.Reason);
         }
@@ -155,7 +155,7 @@ namespace JalvaDor.RabbitMQ
         /// <summary>
         /// 链接阻塞结束恢复事件
         /// </summary>
-        private void ConnectionUnblockedEventHandler(IConnection sender)
+        private void ConnectionUnblockedEventHandler(object sender, EventArgs args)
         {
             Debug.Debug.Fatal("RabbitMQ 消息解除阻塞!");
         }
@@ -205,7 +205,7 @@ namespace JalvaDor.RabbitMQ
         /// <summary>
         /// 消息成功发送到消息队列服务器反馈
         /// </summary>
-        private void MessageAck(IModel model, BasicAckEventArgs args)
+        private void MessageAck(object model, BasicAckEventArgs args)
         {
             DoAck(model, args.DeliveryTag, args.Multiple, true);
         }
@@ -215,7 +215,7 @@ namespace JalvaDor.RabbitMQ
         /// </summary>
         /// <param name="deliverytag"></param>
         /// <param name="multiple"></param>
-        private void DoAck(IModel model,ulong deliverytag,bool multiple,bool success)
+        private void DoAck(object model,ulong deliverytag,bool multiple,bool success)
         {
             //消息处理结果处理
             void DoAck(Message _msg, bool _success)
@@ -269,7 +269,7 @@ namespace JalvaDor.RabbitMQ
         /// <summary>
         /// 消息未成功发送反馈
         /// </summary>
-        private void MessageNAck(IModel model, BasicNackEventArgs args)
+        private void MessageNAck(object model, BasicNackEventArgs args)
         {
             DoAck(model, args.DeliveryTag, args.Multiple, false);
         }
@@ -277,7 +277,7 @@ namespace JalvaDor.RabbitMQ
         /// <summary>
         /// 信道断开
         /// </summary>
-        private void ModelShutdown(IModel model, ShutdownEventArgs reason)
+        private void ModelShutdown(object model, ShutdownEventArgs reason)
         {
             Debug.Debug.Warning("信道断开事件:"+System.Threading.Thread.CurrentThread.ManagedThreadId);
             if (producer!=null && producer.IsClosed)
@@ -301,7 +301,7 @@ namespace JalvaDor.RabbitMQ
         /// <summary>
         /// 消息被撤回
         /// </summary>
-        private void MessageReturn(IModel model, BasicReturnEventArgs args)
+        private void MessageReturn(object model, BasicReturnEventArgs args)
         {
             if (args.BasicProperties!=null)
             {
@@ -309,7 +309,7 @@ namespace JalvaDor.RabbitMQ
                 
                 msg.noAck = true;
                 msg.body = args.Body;
-                msg.channel = model;
+                msg.channel = (IModel)model;
                 msg.exchange = args.Exchange;
                 msg.routingkey = args.RoutingKey;
                 msg.userData = args.BasicProperties.Headers;
@@ -633,7 +633,7 @@ namespace JalvaDor.RabbitMQ
                         msg.propertis.MessageId = msg.id;
                         msg.propertis.Headers = msg.userData;
                         //注册试消息是否在无消费者时返回
-                        producer.BasicPublish(msg.exchange, msg.routingkey, msg.mandatory, false, msg.propertis, msg.body);
+                        producer.BasicPublish(msg.exchange, msg.routingkey, msg.mandatory, msg.propertis, msg.body);
                         //开启了是否确认发送 &&要求程序方式确认
                         //三种情况:1.确认发送,程序不确认.2.确认发送,程序确认;3.不确认发送,程序不确认
                         if (!isAsyn) 
@@ -853,7 +853,7 @@ namespace JalvaDor.RabbitMQ
                 consumer.Receive?.Invoke(msg);
             }
 
-            public override void HandleModelShutdown(IModel model, ShutdownEventArgs reason)
+            public override void HandleModelShutdown(object model, ShutdownEventArgs reason)
             {
                 base.HandleModelShutdown(model, reason);
             }

@@ -62,7 +62,7 @@ namespace JalvaDor.RabbitMQ
         /// 异步管理消息
         /// 开启线程分配
         /// </summary>
-        private void Recive(IBasicConsumer model, BasicDeliverEventArgs msg)
+        private void Recive(object model, BasicDeliverEventArgs msg)
         {
             //开启一个线程添加,必须等Call到释放之后才能从字典移除
            Task.Factory.StartNew(()=> {
