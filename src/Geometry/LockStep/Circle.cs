@@ -28,6 +28,7 @@ namespace JalvaDor.Geometry.LockStep
         {
             this.Center = center;
             this.R = r;
+            ((Ploy)this).pointers = new Vector2[] { center };
         }
         /// <summary>
         /// 点内部
@@ -77,11 +78,15 @@ namespace JalvaDor.Geometry.LockStep
             return Vector2.SqrDistance(circle.Center, this.Center) < t;
         }
         /// <summary>
-        /// 相交(暂时不支持圆于矩形相交检测)
+        /// 相交(圆与矩形,矩形按Center轴对齐):矩形上离圆心最近的点到圆心的距离平方小于半径平方则相交
         /// </summary>
         public bool intersect(Rect rect)
         {
-            return false;
+            Fix64 w = rect.Width / 2;
+            Fix64 h = rect.Height / 2;
+            Fix64 x = Center.x < rect.Center.x - w ? rect.Center.x - w : Center.x > rect.Center.x + w ? rect.Center.x + w : Center.x;
+            Fix64 y = Center.y < rect.Center.y - h ? rect.Center.y - h : Center.y > rect.Center.y + h ? rect.Center.y + h : Center.y;
+            return Vector2.SqrDistance(new Vector2(x, y), this.Center) < sqrR;
         }
     }
 }

@@ -107,12 +107,12 @@ namespace JalvaDor.Geometry.LockStep
                 var o_minmax = GetDotSegment(list[i], other.pointers);
                 if (this.ploy is Circle)
                 {
-                    Fix64 r = (this.ploy as Circle).R;
+                    Fix64 r = (this.ploy as Circle).R * list[i].magnitude;
                     self_minmax += new Vector2(-r, r);
                 }
                 if (other is Circle)
                 {
-                    Fix64 r = (other as Circle).R;
+                    Fix64 r = (other as Circle).R * list[i].magnitude;
                     o_minmax += new Vector2(-r, r);
                 }
                 //分离条件:一个线段的x的值大于另一个的y的值。相互间即可.
