@@ -22,6 +22,7 @@ namespace JalvaDor.Basic
 {
     public static class BaseFun
     {
+        static BaseFun() { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); }
         /// <summary>
         /// Earth radius in metres, so GetDistance returns metres.
         /// </summary>

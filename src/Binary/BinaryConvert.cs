@@ -12,6 +12,7 @@ namespace JalvaDor.Binary
 {
     public static class BinaryConvert
     {
+        static BinaryConvert() { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); }
         /// <summary>
         /// 结构体转换成字节数组
         /// </summary>

@@ -11,10 +11,12 @@ namespace JalvaDor.DB
         public long runTime;
         public void Start() 
         {
+            isRuning = true;
         }
 
         public void Stop() 
         {
+            isRuning = false;
         }
     }
 }

@@ -42,8 +42,8 @@ namespace JalvaDor.IO
                 do
                 {
                     newFilePath += "(" + ind + ")";
-                } while (File.Exists(OriFilePath + "\\" + newFilePath + ".txt"));
-                newFilePath = OriFilePath + "\\" + newFilePath + ".txt";
+                } while (File.Exists(Path.Combine(OriFilePath, newFilePath + ".txt")));
+                newFilePath = Path.Combine(OriFilePath, newFilePath + ".txt");
                 FileStream m = new FileStream(newFilePath, FileMode.CreateNew);
                 StreamWriter ws = new StreamWriter(m);//文件中使用utf-8 编码
                 bool isEnd = false;
