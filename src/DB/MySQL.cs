@@ -363,6 +363,7 @@ namespace JalvaDor.DB
         {
             try
             {
+                if (spp.isException) throw spp.exception;
                 spp.command.Transaction.Commit();
             }
             catch (Exception e)

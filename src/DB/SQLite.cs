@@ -193,15 +193,13 @@ namespace JalvaDor.DB
                          {
                              cmd.Connection.Open();
                          }
-                         cmd.Connection.ChangeDatabase(dbname);
                          if (ds == null)
                          {
                              num = cmd.ExecuteNonQuery();
                          }
                          else
                          {
-                             SQLiteDataAdapter msda = new SQLiteDataAdapter();
-                             msda.SelectCommand = cmd;
+                             SQLiteDataAdapter msda = new SQLiteDataAdapter(cmd);
                              msda.Fill(ds);
                              msda.Dispose();
                          }
@@ -242,7 +240,6 @@ namespace JalvaDor.DB
                  {
                      cmd.Connection.Open();
                  }
-                 cmd.Connection.ChangeDatabase(dbbase);
                  cmd.Transaction = cmd.Connection.BeginTransaction();
              }
              catch (Exception e)
@@ -285,6 +282,7 @@ namespace JalvaDor.DB
          {
              try
              {
+                 if (spp.isException) throw spp.exception;
                  spp.command.Transaction.Commit();
              }
              catch (Exception e)
