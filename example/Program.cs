@@ -1,8 +1,11 @@
-// A short tour of JalvaDor: logging, a coroutine and a collision check.
+// A short tour of JalvaDor: logging, a SQLite table, a coroutine and a collision check.
 using System;
 using System.Collections;
+using System.Data.SQLite;
+using System.IO;
 using System.Text;
 using JalvaDor.Basic;
+using JalvaDor.DB;
 using JalvaDor.Debug;
 using JalvaDor.Geometry.LockStep;
 
@@ -25,6 +28,14 @@ static class Program
         LogPool.Start(new LogConfig());
         JalvaDor.Debug.Debug.Error("example started");
         Console.Write("log: " + LogPool.GetLog(DebugLevel.Error));
+
+        string file = Path.Combine(Path.GetTempPath(), "jalvador-example.db");
+        File.Delete(file);
+        var sqlite = new SQLite(new SqlConfig { verison = "3" });
+        sqlite.ExecuteSql(file, "create table scores (name text, score integer)");
+        sqlite.ExecuteSql(file, "insert into scores values (@name, @score)", new[] { new SQLiteParameter("@name", "alice"), new SQLiteParameter("@score", 42) });
+        var row = sqlite.Select(file, "scores").Rows[0];
+        Console.WriteLine("sqlite: " + row["name"] + " scored " + row["score"]);
 
         Coroutine.StartCoroutine(CountDown());
         for (int frame = 0; frame < 7; frame++)
