@@ -54,7 +54,7 @@ namespace JalvaDor.RabbitMQ
         }
         public byte[] body
         {
-            get { if (isFree) throw ex; return UTF8Encoding.UTF8.GetBytes(bodystr); }
+            get { if (isFree) throw ex; return bodystr == null ? null : UTF8Encoding.UTF8.GetBytes(bodystr); }
             set { if (isFree) throw ex; bodystr = UTF8Encoding.UTF8.GetString(value); }
         }
         public string bodystr

@@ -632,6 +632,8 @@ namespace JalvaDor.RabbitMQ
                         }
                         msg.propertis.MessageId = msg.id;
                         msg.propertis.Headers = msg.userData;
+                        //确认可能在BasicPublish返回前到达,先登记等待确认的消息
+                        if (isAsyn) waitAck.GetOrAdd(msg.deliveryTag, msg);
                         //注册试消息是否在无消费者时返回
                         producer.BasicPublish(msg.exchange, msg.routingkey, msg.mandatory, msg.propertis, msg.body);
                         //开启了是否确认发送 &&要求程序方式确认
@@ -646,14 +648,10 @@ namespace JalvaDor.RabbitMQ
                             }
                             callback = true;
                         }
-                        else if(producer.IsClosed)
+                        else if(producer.IsClosed && waitAck.TryRemove(msg.deliveryTag, out _))
                         {
                             callback = true;
                             msg.success = false;
-                        }
-                        else
-                        {
-                            waitAck.GetOrAdd(msg.deliveryTag, msg);
                         }
                     }
                 }
@@ -661,6 +659,7 @@ namespace JalvaDor.RabbitMQ
             catch (Exception ex)
             {
                 Debug.Debug.Warning("发送消息失败:" + ex.ToString() + Environment.NewLine + msg.ToString());
+                waitAck.TryRemove(msg.deliveryTag, out _);
                 callback = true;
                 msg.success = false;
             }
