@@ -14,8 +14,9 @@ sudo=""
 [ "$(id -u)" = 0 ] || sudo="sudo"
 
 missing=""
-command -v mariadbd >/dev/null 2>&1 || [ -x /usr/sbin/mariadbd ] || missing="$missing mariadb-server"
-[ -x /usr/sbin/rabbitmq-server ] || missing="$missing rabbitmq-server"
+for pkg in mariadb-server rabbitmq-server; do
+  dpkg -s "$pkg" 2>/dev/null | grep -q '^Status: install ok installed' || missing="$missing $pkg"
+done
 if [ -n "$missing" ]; then
   $sudo apt-get update
   DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y $missing
