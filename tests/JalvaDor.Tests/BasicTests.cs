@@ -125,7 +125,7 @@ namespace JalvaDor.Tests
             Assert.Equal(0, BaseFun.GetDistance(116.4, 39.9, 116.4, 39.9));
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

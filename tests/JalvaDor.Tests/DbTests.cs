@@ -5,8 +5,6 @@ using System.Data.SqlClient;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using JalvaDor.DB;
 using MySql.Data.MySqlClient;
@@ -217,11 +215,7 @@ namespace JalvaDor.Tests
         [Fact]
         public void ProcedureCommandAndRetriesWithoutServer()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var server = new SQLServer(new SqlConfig { host = "127.0.0.1", port = port, username = "sa", pwd = "x", errorTryAgainCount = 1, errorAgainTime = 10 });
+            var server = new SQLServer(new SqlConfig { host = "127.0.0.1", port = BasicTests.FreePort(), username = "sa", pwd = "x", errorTryAgainCount = 1, errorAgainTime = 10 });
 
             var spp = server.BeginProcedure("gamedb", "add_item");
             Assert.Equal("gamedb", spp.dbName);
