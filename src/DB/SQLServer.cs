@@ -63,11 +63,11 @@ namespace JalvaDor.DB
                     return conn;
                 }
                 Debug.Debug.Info("创建一链接!" + _conns.Count);
-                if (_surviveCountSize > 0 && Interlocked.Read(ref _surviveCount) >= _surviveCountSize)
+                if (Interlocked.Increment(ref _surviveCount) > _surviveCountSize && _surviveCountSize > 0)
                 {
+                    Interlocked.Decrement(ref _surviveCount);
                     return null;
                 }
-                Interlocked.Increment(ref _surviveCount);
                 return new SqlConnection(_connstr + cdbbase);
             }
 
@@ -209,10 +209,10 @@ namespace JalvaDor.DB
             }
             else
             {
-                for (int i = column.Length - 1; i >= 0; --i)
+                for (int i = 0; i < column.Length; ++i)
                 {
                     sql.Append(column[i]);
-                    if (i > 0)
+                    if (i < column.Length - 1)
                     {
                         sql.Append(",");
                     }
@@ -350,7 +350,7 @@ namespace JalvaDor.DB
             catch (Exception e)
             {
                 spp.exception = e;
-                spp.command.Transaction.Rollback();
+                spp.command.Transaction?.Rollback();
             }
             finally
             {

@@ -62,13 +62,18 @@ namespace JalvaDor.DB
                  SQLiteConnection conn;
                  if (_conns.TryDequeue(out conn))
                  {
+                     if (conn.ConnectionString != string.Format(_connstr, cdbbase))
+                     {
+                         conn.Close();
+                         conn.ConnectionString = string.Format(_connstr, cdbbase);
+                     }
                      return conn;
                  }
-                 if (_surviveCountSize > 0 && Interlocked.Read(ref _surviveCount) >= _surviveCountSize)
+                 if (Interlocked.Increment(ref _surviveCount) > _surviveCountSize && _surviveCountSize > 0)
                  {
+                     Interlocked.Decrement(ref _surviveCount);
                      return null;
                  }
-                 Interlocked.Increment(ref _surviveCount);
                  Console.WriteLine("创建一链接!" + _conns.Count);
                  return new SQLiteConnection(string.Format(_connstr, cdbbase));
              }
@@ -143,10 +148,10 @@ namespace JalvaDor.DB
              }
              else
              {
-                 for (int i = column.Length - 1; i >= 0; --i)
+                 for (int i = 0; i < column.Length; ++i)
                  {
                      sql.Append(column[i]);
-                     if (i > 0)
+                     if (i < column.Length - 1)
                      {
                          sql.Append(",");
                      }
@@ -288,7 +293,7 @@ namespace JalvaDor.DB
              catch (Exception e)
              {
                  spp.exception = e;
-                 spp.command.Transaction.Rollback();
+                 spp.command.Transaction?.Rollback();
              }
              _ConnPool.PutInto(spp.command.Connection);
              spp.Dispose();

@@ -133,6 +133,10 @@ namespace JalvaDor.Tests
                 mysql.TransactionAddSql(bad, insert, Row(4, "skipped"));
                 Assert.False(mysql.SubTransaction(bad));
                 Assert.Equal(new[] { 1, 2 }, mysql.Select(db, t).Rows.Cast<DataRow>().Select(r => (int)r["id"]).OrderBy(i => i));
+
+                var unopened = mysql.BeginTransaction("missing_" + id);
+                Assert.True(unopened.isException);
+                Assert.False(mysql.SubTransaction(unopened));
             }
             finally
             {
@@ -171,6 +175,7 @@ namespace JalvaDor.Tests
         public void ExecuteSelectAndTransactions()
         {
             string file = Path.Combine(Path.GetTempPath(), "jalvador-" + Guid.NewGuid().ToString("N") + ".db");
+            string other = Path.ChangeExtension(file, ".other.db");
             var sqlite = new SQLite(new SqlConfig { verison = "3" });
             try
             {
@@ -196,6 +201,12 @@ namespace JalvaDor.Tests
                 Assert.Equal(3, sqlite.Select(file, "items").Rows.Count);
                 DataTable two = sqlite.Select(file, "items", new[] { "name" }, "id > @id", 1, sqlparams: new[] { new SQLiteParameter("@id", 1) });
                 Assert.Equal("shield", two.Rows.Cast<DataRow>().Single()["name"]);
+                Assert.True(SpinWait.SpinUntil(() => sqlite.connPool.capCount > 0, 2000));
+                Assert.Empty(sqlite.Select(other, "sqlite_master").Rows);
+
+                var unopened = sqlite.BeginTransaction(Path.Combine(file, "missing.db"));
+                Assert.True(unopened.isException);
+                Assert.False(sqlite.SubTransaction(unopened));
 
                 Assert.Throws<NotSupportedException>(() => sqlite.BeginProcedure(file, "p"));
                 Assert.Throws<NotSupportedException>(() => sqlite.AddParam(null, "a", 1, DbType.Int32));
@@ -205,6 +216,7 @@ namespace JalvaDor.Tests
             {
                 SQLiteConnection.ClearAllPools();
                 File.Delete(file);
+                File.Delete(other);
             }
         }
     }
