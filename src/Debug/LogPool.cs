@@ -47,8 +47,9 @@ namespace JalvaDor.Debug
         }
         void SwitchWriter(DateTime now)
         {
-            // The new writer is published before the old one is flushed, so later AddLog calls
-            // already go to the new file; the using block disposes the old writer at the end.
+            // The switch holds lockWrite, so no write or flush is on the old writer while it is
+            // flushed and disposed; later ones take the new writer under the same lock.
+            lock (lockWrite)
             using (var oldwrite = this.logWriter)
             {
                 var newWriter = GetWriter(now);
@@ -110,11 +111,18 @@ namespace JalvaDor.Debug
         {
             if (config != null)
             {
+                var old = instance;
                 instance = new LogPool(config);
                 saveLevel = config.saveLevel;//设定存储等级
                 // This also sets Debug's print filter; entries filtered there never reach this
                 // class.
                 Debug.Start(instance, config.logLevel);//设定日志等级
+                if (old != null)
+                {
+                    // The replaced instance stops its midnight timer and closes its file.
+                    old.logTaskTimer.Dispose();
+                    lock (old.lockWrite) old.logWriter.Dispose();
+                }
             }
         }
 
@@ -228,8 +236,8 @@ namespace JalvaDor.Debug
         }
 
         /// <summary>
-        /// The writer is read once into a local, and the flush shares lockWrite with the writes in
-        /// AddLog.
+        /// The flush shares lockWrite with the writes in AddLog and the midnight switch, and takes
+        /// the writer that is current inside it.
         /// </summary>
         void FlushFile()
         {
@@ -238,6 +246,7 @@ namespace JalvaDor.Debug
             {
                 lock (lockWrite)
                 {
+                    write = this.logWriter;
                     write.Flush();
                 }
             }
@@ -261,6 +270,7 @@ namespace JalvaDor.Debug
                 {//设定存储
                     lock (lockWrite)
                     {
+                        writer = this.logWriter;
                         writer.WriteLine(logmsg.logstr);
                         writer.Flush();
                     }
@@ -451,9 +461,10 @@ namespace JalvaDor.Debug
             setlogsId(tmplogs, tmpinfos, tmpwarnings, tmpimportantLogs, tmperrors, tmpfatal);
             lock (locktmpCache)
             {
-                // Clearing here drops entries already covered by this rebuild, so the next
-                // incremental read starts after it.
-                tmpCachelog.Clear();
+                // Only entries up to the last id in this rebuild's snapshots are dropped; those
+                // logged after the snapshots stay for the next incremental read.
+                ulong coveredId = new[] { log_id, Info_id, warning_id, ImportantLog_id, error_id, fatal_id }.Max();
+                tmpCachelog = new Queue<LogMessage>(tmpCachelog.Where(p => p.logid > coveredId));
             }
 
             return builder.ToString();
@@ -462,8 +473,8 @@ namespace JalvaDor.Debug
 
 
         /// <summary>
-        /// Entries since the last GetLog; AddLogs swaps it for a new queue and ResetlogStrs clears
-        /// it.
+        /// Entries since the last GetLog; AddLogs swaps it for a new queue and ResetlogStrs drops
+        /// the ones its rebuild covered.
         /// </summary>
         Queue<LogMessage> tmpCachelog = new Queue<LogMessage>();
 

@@ -3,7 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using JalvaDor.Basic;
 using JalvaDor.Debug;
@@ -159,6 +161,29 @@ namespace JalvaDor.Tests
             Assert.DoesNotContain("m2" + mark, inc);
             Assert.DoesNotContain("m4" + mark, inc);
             Assert.Contains("m3" + mark, LogPool.GetLog(DebugLevel.Info));
+
+            // While another thread logs, full rebuilds followed by incremental reads skip no line,
+            // and switching to the next day's file (the midnight timer's step) loses no write.
+            LogPool.Start(new LogConfig { errorCacheCount = 100000, logLevel = DebugLevel.Error, saveLevel = DebugLevel.Error });
+            var pool = typeof(LogPool).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var switchWriter = typeof(LogPool).GetMethod("SwitchWriter", BindingFlags.NonPublic | BindingFlags.Instance);
+            Exception failure = null;
+            var logger = new Thread(() =>
+            {
+                try { for (int i = 0; i < 20000; i++) Log.Error("c" + i + "#" + mark); }
+                catch (Exception e) { failure = e; }
+            });
+            logger.Start();
+            for (int round = 0; logger.IsAlive; round++)
+            {
+                var level = round % 2 == 0 ? DebugLevel.Error : DebugLevel.Error | DebugLevel.Fatal;
+                string text = LogPool.GetLog(level) + LogPool.GetLog(level) + LogPool.GetLog(level);
+                for (int day = 0; day < 20; day++) switchWriter.Invoke(pool, new object[] { new DateTime(2001, 1, 1).AddMinutes(round * 20 + day) });
+                var ids = Regex.Matches(text, @":c(\d+)#").Select(m => int.Parse(m.Groups[1].Value)).OrderBy(i => i).ToList();
+                Assert.True(ids.SequenceEqual(Enumerable.Range(0, ids.Count)), "a gap before line c" + ids.Where((id, i) => id != i).FirstOrDefault());
+            }
+            Assert.Null(failure);
+            foreach (string old in Directory.GetFiles(Path.Combine(Directory.GetCurrentDirectory(), "logs"), "0101*.log")) File.Delete(old);
         }
     }
 }
