@@ -351,8 +351,8 @@ namespace JalvaDor.Basic
 
         /// <summary>
         /// Writes key=value for every property, each followed by the separator. The final Remove
-        /// drops the single last character, so {a:1,b:2} gives "a=1&amp;b=2", and an empty object
-        /// gives "".
+        /// drops the last separator, so {a:1,b:2} gives "a=1&amp;b=2", and an empty object gives
+        /// "".
         /// </summary>
         public static string Join(this JObject jobject, string separator = "&")
         {
@@ -365,7 +365,7 @@ namespace JalvaDor.Basic
                 sb.Append(separator);
             }
             if (sb.Length > 0)
-                sb.Remove(sb.Length - 1, 1);
+                sb.Remove(sb.Length - separator.Length, separator.Length);
             return sb.ToString();
         }
 
@@ -384,7 +384,7 @@ namespace JalvaDor.Basic
                 sb.Append(separator);
             }
             if (sb.Length > 0)
-                sb.Remove(sb.Length - 1, 1);
+                sb.Remove(sb.Length - separator.Length, separator.Length);
             return sb.ToString();
         }
 
@@ -484,7 +484,8 @@ namespace JalvaDor.Basic
                 httpWebRequest.ReadWriteTimeout = 15000;
                 byte[] data = encoding.GetBytes(body);
                 httpWebRequest.ContentLength = data.Length;
-                httpWebRequest.GetRequestStream().Write(data, 0, data.Length);
+                using (Stream requestStream = httpWebRequest.GetRequestStream())
+                    requestStream.Write(data, 0, data.Length);
                 response = (HttpWebResponse)httpWebRequest.GetResponse();
                 using (StreamReader streamReader = new StreamReader(response.GetResponseStream(), encoding))
                 {

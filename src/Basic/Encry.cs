@@ -13,7 +13,7 @@ namespace JalvaDor.Basic
         {
             //创建md5对象
             byte[] valueByte = Encoding.UTF8.GetBytes(text);
-            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+            using MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
             return System.BitConverter.ToString(md5.ComputeHash(valueByte)).Replace("-", string.Empty);
         }
     }

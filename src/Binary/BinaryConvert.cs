@@ -25,12 +25,18 @@ namespace JalvaDor.Binary
             int size = Marshal.SizeOf(structObj.GetType());
             //分配结构体大小的空间
             System.IntPtr structPtr = Marshal.AllocHGlobal(size);
-            //将结构体拷到分配好的内存空间
-            Marshal.StructureToPtr(structObj, structPtr, false);
-            //从内存空间拷到byte数组
-            Marshal.Copy(structPtr, bytes, index, size);
-            //释放内存空间
-            Marshal.FreeHGlobal(structPtr);
+            try
+            {
+                //将结构体拷到分配好的内存空间
+                Marshal.StructureToPtr(structObj, structPtr, false);
+                //从内存空间拷到byte数组
+                Marshal.Copy(structPtr, bytes, index, size);
+            }
+            finally
+            {
+                //释放内存空间
+                Marshal.FreeHGlobal(structPtr);
+            }
         }
 
         /// <summary>
@@ -58,12 +64,19 @@ namespace JalvaDor.Binary
             int size = Marshal.SizeOf(t);
             //分配结构体大小的内存空间
             System.IntPtr structPtr = Marshal.AllocHGlobal(size);
-            //将byte数组拷到分配好的内存空间
-            Marshal.Copy(bytes, idx, structPtr, size);
-            //将内存空间转换为目标结构体
-            object obj = Marshal.PtrToStructure(structPtr, t);
-            //释放内存空间
-            Marshal.FreeHGlobal(structPtr);
+            object obj;
+            try
+            {
+                //将byte数组拷到分配好的内存空间
+                Marshal.Copy(bytes, idx, structPtr, size);
+                //将内存空间转换为目标结构体
+                obj = Marshal.PtrToStructure(structPtr, t);
+            }
+            finally
+            {
+                //释放内存空间
+                Marshal.FreeHGlobal(structPtr);
+            }
             //返回结构体
             return (T)obj;
         }

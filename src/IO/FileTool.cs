@@ -33,7 +33,7 @@ namespace JalvaDor.IO
                 return false;
             }
             //读取的流
-            StreamReader rdstrm = new StreamReader(filepath);
+            using StreamReader rdstrm = new StreamReader(filepath);
             int ind = 0;//生成文件的索引
             while (true)
             {
@@ -44,8 +44,8 @@ namespace JalvaDor.IO
                     newFilePath += "(" + ind + ")";
                 } while (File.Exists(Path.Combine(OriFilePath, newFilePath + ".txt")));
                 newFilePath = Path.Combine(OriFilePath, newFilePath + ".txt");
-                FileStream m = new FileStream(newFilePath, FileMode.CreateNew);
-                StreamWriter ws = new StreamWriter(m);//文件中使用utf-8 编码
+                using FileStream m = new FileStream(newFilePath, FileMode.CreateNew);
+                using StreamWriter ws = new StreamWriter(m);//文件中使用utf-8 编码
                 bool isEnd = false;
                 for (long i = 0; i < charcnt; i++)
                 {
@@ -57,6 +57,8 @@ namespace JalvaDor.IO
                     }
                     ws.Write((char)num);
                 }
+                //后面已无字符时不再生成空文件
+                isEnd = isEnd || rdstrm.Peek() < 0;
                 //关流
                 ws.Dispose();
                 ws.Close();
