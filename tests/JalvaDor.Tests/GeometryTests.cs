@@ -10,6 +10,14 @@ namespace JalvaDor.Tests
         /// <summary>The caller's part: LogicObject is abstract.</summary>
         class Obj : LogicObject { }
 
+        /// <summary>The caller's part: a shape given by its points, for triangles.</summary>
+        class Polygon : Ploy
+        {
+            public Vector2 Center { get; set; }
+            public Vector2[] pointers { get; set; }
+            public Vector2[] oriPoints { get { return pointers; } }
+        }
+
         static Vector2 V(double x, double y) { return new Vector2((Fix64)x, (Fix64)y); }
 
         static Obj Make(Ploy ploy, Vector2 position, int angle = 0, bool enable = true)
@@ -81,6 +89,18 @@ namespace JalvaDor.Tests
             Assert.True(circle.collider.CheckCollsion(diamond.collider.ploy));
             Assert.True(diamond.collider.CheckCollsion(circle.collider.ploy));
             Assert.False(circle.collider.CheckCollsion(Make(new Rect(Vector2.Zero, 2, 2), V(4, 0)).collider.ploy));
+
+            // apart only across a slanted edge: the triangles' own, then the other shape's closing one
+            var triangle = new Collider(new Polygon { pointers = new[] { V(0, 0), V(4, 0), V(0, 4) } });
+            Assert.False(triangle.CheckCollsion(new Polygon { pointers = new[] { V(3, 3), V(5, 3), V(3, 5) } }));
+            Assert.False(new Collider(new Rect(V(4, 4), 2, 2)).CheckCollsion(new Polygon { pointers = new[] { V(0, 4), V(0, 0), V(4, 0) } }));
+            Assert.True(triangle.CheckCollsion(new Polygon { pointers = new[] { V(1, 1), V(5, 1), V(1, 5) } }));
+            // a circle over the middle of a long edge, off its corners
+            var plank = Make(new Rect(Vector2.Zero, 20, 2), Vector2.Zero);
+            var above = Make(new Circle(Vector2.Zero, 1), V(3, 2.5));
+            Assert.False(plank.collider.CheckCollsion(above.collider.ploy));
+            Assert.False(above.collider.CheckCollsion(plank.collider.ploy));
+            Assert.True(Make(new Circle(Vector2.Zero, 1), V(3, 1.5)).collider.CheckCollsion(plank.collider.ploy));
         }
 
         [Fact]
@@ -109,11 +129,12 @@ namespace JalvaDor.Tests
             var a = Make(new Circle(Vector2.Zero, 1), Vector2.Zero);
             var b = Make(new Rect(Vector2.Zero, 2, 2), V(1.5, 0));
             var off = Make(new Circle(Vector2.Zero, 1), V(0.5, 0), enable: false);
+            var bare = new Obj { MyPosition = V(0.5, 0) };
             var hits = new List<string>();
             a.CollisionEvt += o => hits.Add("a-" + (o == b ? "b" : "?"));
             b.CollisionEvt += o => hits.Add("b-" + (o == a ? "a" : "?"));
             off.CollisionEvt += o => hits.Add("off");
-            foreach (var o in new[] { a, b, off }) o.Awake();
+            foreach (var o in new[] { a, b, off, bare }) o.Awake();
             try
             {
                 LogicObjectMgr.CheckCollision();
@@ -123,7 +144,7 @@ namespace JalvaDor.Tests
             }
             finally
             {
-                foreach (var o in new[] { a, b, off }) o.Destroy();
+                foreach (var o in new[] { a, b, off, bare }) o.Destroy();
             }
         }
     }

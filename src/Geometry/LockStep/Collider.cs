@@ -43,6 +43,18 @@ namespace JalvaDor.Geometry.LockStep
             return new Vector2(min, max);
         }
         /// <summary>
+        /// 多边形各边(含首尾相连的边)的法线,作为分离轴
+        /// </summary>
+        private static void AddEdgeNormals(List<Vector2> list, Vector2[] points)
+        {
+            int num = points.Length;
+            for (int i = 0; i < num; i++)
+            {
+                var edge = points[(i + 1) % num] - points[i];
+                list.Add(new Vector2(-edge.y, edge.x));
+            }
+        }
+        /// <summary>
         /// 碰撞检测(分离轴定理)
         /// 还是积极检测碰撞,比如:相离转向相交
         /// 相夹问题解决-设计为解决相切并排除相切的问题(相切)
@@ -66,9 +78,10 @@ namespace JalvaDor.Geometry.LockStep
                      */
                     return (other as Circle).intersect(this.ploy as Circle);
                 }
-                //圆形与多边形碰撞时,找到距离圆心最近的点继续实现方法2,去掉.
+                //圆形与多边形碰撞时,轴为圆心到最近顶点的方向和多边形各边的法线
                 var pnt = Vector2.GetNearPointer(other.Center, this.ploy.pointers);
                 list.Add(pnt - other.Center);
+                AddEdgeNormals(list, this.ploy.pointers);
             }
             else
             {
@@ -77,25 +90,13 @@ namespace JalvaDor.Geometry.LockStep
                 {
                     var pnt = Vector2.GetNearPointer(this.ploy.Center, other.pointers);
                     list.Add(pnt - this.ploy.Center);
+                    AddEdgeNormals(list, other.pointers);
                 }
                 else
                 {
-                    //添加多边形边平分线和节点,这里本可以按照碰撞体逆时针方向添加,为确保统一方向正确还是歇着节省量
-                    num = this.ploy.pointers.Length;
-                    //在坐标点沿逆时针给出依次给出多边形的两点对比出的数据即为边与坐标系的角度
-                    //求边平分线
-                    list.Add(this.ploy.pointers[num - 1] - this.ploy.pointers[0]);
-                    for (int i = 0; i < num - 1; i++)
-                    {
-                        //求边平分线
-                        list.Add(this.ploy.pointers[i + 1] - this.ploy.pointers[i]);
-                    }
-                    num = other.pointers.Length;
-                    for (int i = 0; i < num - 1; i++)
-                    {
-                        //求边平分线
-                        list.Add(other.pointers[i + 1] - other.pointers[i]);
-                    }
+                    //添加两个多边形各边的法线
+                    AddEdgeNormals(list, this.ploy.pointers);
+                    AddEdgeNormals(list, other.pointers);
                 }
             }
 

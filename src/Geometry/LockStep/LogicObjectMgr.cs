@@ -46,14 +46,14 @@ namespace JalvaDor.Geometry.LockStep
             int cnt = logicObjects.Count;
             for (int i = 0; i < cnt; i++)
             {
-                if (logicObjects[i].collider.Enable==false)
+                if (logicObjects[i].collider == null || logicObjects[i].collider.Enable==false)
                 {
                     continue;
                 }
                 for (int j = i + 1; j < cnt; j++)
                 {
                     //碰撞管理碰撞器未开启跳过
-                    if (logicObjects[j].collider.Enable == false)
+                    if (logicObjects[j].collider == null || logicObjects[j].collider.Enable == false)
                     {
                         continue;
                     }
@@ -81,7 +81,7 @@ namespace JalvaDor.Geometry.LockStep
             int cnt = logicObjects.Count;
             for (int j = 0; j < cnt; j++)
             {
-                if (logicObjects[j].collider.Enable && logicObjects[j].collider.CheckCollsion(ploy))
+                if (logicObjects[j].collider != null && logicObjects[j].collider.Enable && logicObjects[j].collider.CheckCollsion(ploy))
                 {
                     list.Add(logicObjects[j]);
                 }
