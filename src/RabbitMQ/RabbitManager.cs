@@ -287,8 +287,9 @@ namespace JalvaDor.RabbitMQ
                 producer.BasicReturn -= MessageReturn;
                 producer.BasicAcks -= MessageAck;
                 producer.BasicNacks -= MessageNAck;
-                waitAck.Clear();
                 producer = null;
+                //等待确认的消息都按发送失败回调
+                DoAck(model, ulong.MaxValue, true, false);
                 
             }
             else if (infoChannel != null && infoChannel.IsClosed)
@@ -400,7 +401,7 @@ namespace JalvaDor.RabbitMQ
                 }
                 if (!string.IsNullOrEmpty(queue.x_dead_routing_key))
                 {
-                    arguments.Add("x-dead-routing-key", queue.x_dead_routing_key);
+                    arguments.Add("x-dead-letter-routing-key", queue.x_dead_routing_key);
                 }
                 if(queue.x_expires>0)
                 {
@@ -490,7 +491,7 @@ namespace JalvaDor.RabbitMQ
         {
             try
             {
-                IModel model = connection.CreateModel();
+                using IModel model = connection.CreateModel();
                 return model.QueueDeclarePassive(name);
             }
             catch
@@ -506,7 +507,7 @@ namespace JalvaDor.RabbitMQ
         {
             try
             {
-                IModel model = connection.CreateModel();
+                using IModel model = connection.CreateModel();
                 model.ExchangeDeclarePassive(name);
                 return true;
             }
@@ -693,7 +694,7 @@ namespace JalvaDor.RabbitMQ
         /// <returns></returns>
         public uint DelQueue(string queue,bool ifUnused=false,bool ifEmpty=false)
         {
-            IModel channel = connection.CreateModel();
+            using IModel channel = connection.CreateModel();
             uint ret = 0;
             try
             {
@@ -712,7 +713,7 @@ namespace JalvaDor.RabbitMQ
         /// </summary>
         public bool DelExchange(string exchange, bool ifUnused = false)
         {
-            IModel channel = connection.CreateModel();
+            using IModel channel = connection.CreateModel();
             try
             {
                 channel.ExchangeDelete(exchange, ifUnused);

@@ -112,11 +112,11 @@ namespace JalvaDor.RabbitMQ
                     {
                         CreateChannel();
                     }
+                    var props = channel.CreateBasicProperties();
+                    props.ReplyTo =reply_queue;
+                    props.CorrelationId = corrId;
+                    channel.BasicPublish(exchange, routingkey, props, Encoding.UTF8.GetBytes(message));
                 }
-                var props = channel.CreateBasicProperties();
-                props.ReplyTo =reply_queue;
-                props.CorrelationId = corrId;
-                channel.BasicPublish(exchange, routingkey, props, Encoding.UTF8.GetBytes(message));
                 return GetReplyResult(corrId,waitTime);
             }
             catch(Exception ex)

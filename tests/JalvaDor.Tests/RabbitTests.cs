@@ -79,7 +79,8 @@ namespace JalvaDor.Tests
             config.queues = new[]
             {
                 new QueueInfo { name = q, x_max_length = 2, startClear = true },
-                new QueueInfo { name = "altq." + id }
+                new QueueInfo { name = "altq." + id },
+                new QueueInfo { name = "dl." + id, x_dead_letter_exchange = ex, x_dead_routing_key = "k" }
             };
             config.binds = config.binds.Concat(new[]
             {
@@ -107,11 +108,17 @@ namespace JalvaDor.Tests
                 Assert.Same(connection, mq.connection);
                 other.Start(config);
                 Assert.Equal(0u, mq.GetQueueInfo(q).MessageCount);
+
+                Assert.True(mq.BasicPublish_Result(NewMessage("", "dl." + id, "dead"), true));
+                Assert.True(mq.GetMessage("dl." + id, false).NAck());
+                Assert.True(SpinWait.SpinUntil(() => mq.GetQueueInfo(q).MessageCount == 1, 5000));
+                Assert.Equal("k", mq.GetMessage(q).routingkey);
             }
             finally
             {
                 mq.DelQueue(q);
                 mq.DelQueue("altq." + id);
+                mq.DelQueue("dl." + id);
                 foreach (var e in new[] { ex, "alt." + id, "fan." + id }) mq.DelExchange(e);
                 mq.Close();
                 other.Close();
@@ -153,6 +160,11 @@ namespace JalvaDor.Tests
                 mq.BasicPublish(NewMessage(ex, "k", null), true);
                 Assert.Equal(0, mq.NoAckCount);
                 Assert.Equal(3u, mq.GetQueueInfo(q).MessageCount);
+
+                // the broker closes the channel for a missing exchange: the pending message fails
+                mq.BasicPublish(NewMessage("none." + id, "k", "gone"), false);
+                Assert.True(SpinWait.SpinUntil(() => results.Contains("gone:False"), 5000));
+                Assert.Equal(0, mq.NoAckCount);
             }
             finally
             {
@@ -243,6 +255,15 @@ namespace JalvaDor.Tests
             Assert.Null(mq.GetQueueInfo(info.QueueName));
             Assert.True(mq.DelExchange(ex));
             Assert.False(mq.ExchangeExists(ex));
+            // each call closes the channel it opens (m_models: the connection's open channels)
+            var models = (System.Collections.ICollection)typeof(global::RabbitMQ.Client.Framing.Impl.AutorecoveringConnection)
+                .GetField("m_models", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(mq.connection);
+            int open = models.Count;
+            foreach (Action call in new Action[] { () => mq.GetQueueInfo(q), () => mq.ExchangeExists(ex), () => mq.DelQueue(q), () => mq.DelExchange(ex) })
+            {
+                call();
+                Assert.Equal(open, models.Count);
+            }
 
             Func<string, bool> isFatal = l => l.Contains("[FATAL]:RabbitMQ");
             var lines = Logged(() => { mq.ConnectionBlocked(); mq.ConnectionUnBlocked(); }, all => all.Count(isFatal) >= 2)
