@@ -59,13 +59,14 @@ namespace JalvaDor.DB
                      return null;
                  }
 
+                 string connstr = string.Format(_connstr, cdbbase);
                  SQLiteConnection conn;
                  if (_conns.TryDequeue(out conn))
                  {
-                     if (conn.ConnectionString != string.Format(_connstr, cdbbase))
+                     if (conn.ConnectionString != connstr)
                      {
                          conn.Close();
-                         conn.ConnectionString = string.Format(_connstr, cdbbase);
+                         conn.ConnectionString = connstr;
                      }
                      return conn;
                  }
@@ -75,7 +76,7 @@ namespace JalvaDor.DB
                      return null;
                  }
                  Console.WriteLine("创建一链接!" + _conns.Count);
-                 return new SQLiteConnection(string.Format(_connstr, cdbbase));
+                 return new SQLiteConnection(connstr);
              }
 
              public void PutInto(SQLiteConnection conn)
