@@ -5,8 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
-using System.Security.Cryptography;
 
 namespace JalvaDor.DB
 {

@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
-using MySql.Data.MySqlClient;
 using System.Data;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using JalvaDor.Model;
 using System.Data.SQLite;
-using System.Data.Common;
 
 namespace JalvaDor.DB
 {

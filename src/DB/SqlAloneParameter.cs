@@ -4,7 +4,6 @@
  * through ISqlAloneParameter<SqlDbType>.
  */
 using System.Data;
-using System.Data.SqlClient;
 
 namespace JalvaDor.DB
 {

@@ -9,7 +9,6 @@
 using JalvaDor.Time;
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
 using System.Threading;

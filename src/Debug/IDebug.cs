@@ -1,4 +1,3 @@
-using JalvaDor.Basic;
 using System;
 
 namespace JalvaDor.Debug

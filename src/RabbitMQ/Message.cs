@@ -1,5 +1,4 @@
 using RabbitMQ.Client;
-using RabbitMQ.Client.Impl;
 using System;
 using System.Collections.Generic;
 using System.Text;

@@ -1,4 +1,3 @@
-using JalvaDor.Debug;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
 using System;

@@ -1,8 +1,6 @@
 /*
  * Names of date and time layouts. Each member's name spells out the fields it includes.
  */
-using System.Data.Common;
-using System.Security.Cryptography;
 
 namespace JalvaDor.Time
 {
