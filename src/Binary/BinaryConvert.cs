@@ -152,10 +152,10 @@ namespace JalvaDor.Binary
         {
             if (charset == null)
                 charset = Encoding.UTF8;
-            byte[] nbtyes = StringToBytes(str, charset);
-            int len = nbtyes.Length;
+            byte[] nbytes = StringToBytes(str, charset);
+            int len = nbytes.Length;
             bts[index] = checked((byte)len);
-            System.Buffer.BlockCopy(nbtyes, 0, bts, index + 1, len);
+            System.Buffer.BlockCopy(nbytes, 0, bts, index + 1, len);
             return len + 1;
         }
 

@@ -169,14 +169,14 @@ namespace JalvaDor.DB
                 throw new Exception("param spp null");
             }
             this.Execute(spp.command, spp.dbName, ds, againCount);
-            Dictionary<string, object> retrunParam = new Dictionary<string, object>();
+            Dictionary<string, object> returnParam = new Dictionary<string, object>();
             MySqlParameterCollection mpc = spp.command.Parameters;
             for (int i = 0, c = mpc.Count; i < c; ++i)
             {
-                retrunParam.Add(mpc[i].ParameterName, mpc[i].Value);
+                returnParam.Add(mpc[i].ParameterName, mpc[i].Value);
             }
             spp.Dispose();
-            return retrunParam;
+            return returnParam;
         }
 
         public override int ExecuteSql(string dbbase, string sql, IEnumerable<MySqlParameter> mysqlparams = null
@@ -311,7 +311,7 @@ namespace JalvaDor.DB
         public override IProdureParameter<MySqlCommand> BeginTransaction(string dbbase)
         {
             MySqlCommand cmd = new MySqlCommand();
-            MySqlProdureParameter retunrParam = new MySqlProdureParameter(cmd, dbbase);
+            MySqlProdureParameter returnParam = new MySqlProdureParameter(cmd, dbbase);
             try
             {
                 cmd.Connection = GetConnection(dbbase); ;
@@ -324,9 +324,9 @@ namespace JalvaDor.DB
             }
             catch (Exception e)
             {
-                retunrParam.exception = e;
+                returnParam.exception = e;
             }
-            return retunrParam;
+            return returnParam;
         }
 
         public override void TransactionAddSql(IProdureParameter<MySqlCommand> spp, string sql, List<ISqlAloneParameter<MySqlDbType>> sqlparams = null)

@@ -36,8 +36,8 @@ namespace JalvaDor.DB
     {
         private string _paramname;
         public string paramname { get { return _paramname; } }
-        private object _parmavalue;
-        public object paramvalue { get { return _parmavalue; } }
+        private object _paramvalue;
+        public object paramvalue { get { return _paramvalue; } }
         private MySqlDbType _type;
         public MySqlDbType type { get { return _type; } }
         private int _valueLength;
@@ -46,7 +46,7 @@ namespace JalvaDor.DB
         public MySqlAloneParameter(string paramname, object paramvalue, int valuelength, MySqlDbType type = MySqlDbType.Binary)
         {
             _paramname = paramname;
-            _parmavalue = paramvalue;
+            _paramvalue = paramvalue;
             _valueLength = valuelength;
             _type = type;
         }

@@ -168,14 +168,14 @@ namespace JalvaDor.DB
                 throw new Exception("param spp null");
             }
             this.Execute(spp.command, spp.dbName, ds, againCount);
-            Dictionary<string, object> retrunParam = new Dictionary<string, object>();
+            Dictionary<string, object> returnParam = new Dictionary<string, object>();
             SqlParameterCollection mpc = spp.command.Parameters;
             for (int i = 0, c = mpc.Count; i < c; ++i)
             {
-                retrunParam.Add(mpc[i].ParameterName, mpc[i].Value);
+                returnParam.Add(mpc[i].ParameterName, mpc[i].Value);
             }
             spp.Dispose();
-            return retrunParam;
+            return returnParam;
         }
 
         public override int ExecuteSql(string dbbase, string sql, IEnumerable<SqlParameter> sqlparams = null
@@ -293,7 +293,7 @@ namespace JalvaDor.DB
         public override IProdureParameter<SqlCommand> BeginTransaction(string dbbase)
         {
             SqlCommand cmd = new SqlCommand();
-            SqlProdureParameter retunrParam = new SqlProdureParameter(cmd, dbbase);
+            SqlProdureParameter returnParam = new SqlProdureParameter(cmd, dbbase);
             try
             {
                 cmd.Connection = GetConnection(dbbase);
@@ -306,9 +306,9 @@ namespace JalvaDor.DB
             }
             catch (Exception e)
             {
-                retunrParam.exception = e;
+                returnParam.exception = e;
             }
-            return retunrParam;
+            return returnParam;
         }
 
         public override void TransactionAddSql(IProdureParameter<SqlCommand> spp, string sql, List<ISqlAloneParameter<SqlDbType>> sqlparams = null)

@@ -235,7 +235,7 @@ namespace JalvaDor.DB
          public override IProdureParameter<SQLiteCommand> BeginTransaction(string dbbase)
          {
              SQLiteCommand cmd = new SQLiteCommand();
-             IProdureParameter<SQLiteCommand> retunrParam = new SqliteProdureParameter(cmd, dbbase);
+             IProdureParameter<SQLiteCommand> returnParam = new SqliteProdureParameter(cmd, dbbase);
              try
              {
                  cmd.Connection = GetConnection(dbbase); ;
@@ -247,9 +247,9 @@ namespace JalvaDor.DB
              }
              catch (Exception e)
              {
-                 retunrParam.exception = e;
+                 returnParam.exception = e;
              }
-             return retunrParam;
+             return returnParam;
          }
 
          public override void TransactionAddSql(IProdureParameter<SQLiteCommand> spp, string sql, List<ISqlAloneParameter<DbType>> sqlparams = null)

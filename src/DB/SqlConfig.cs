@@ -25,11 +25,11 @@ namespace JalvaDor.DB
             }
         }           //执行错误时重试次数
         public int errorAgainTimeInc { get; set; }  //执行错误每次递加的时长
-        private int _errorAginTime = 100;           //执行错误再次执行的时长
+        private int _errorAgainTime = 100;           //执行错误再次执行的时长
         public int errorAgainTime
         {
-            get { return _errorAginTime; }
-            set { _errorAginTime = value; }
+            get { return _errorAgainTime; }
+            set { _errorAgainTime = value; }
         }
 
         private int _cacheCount = 10;

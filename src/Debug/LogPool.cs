@@ -43,29 +43,29 @@ namespace JalvaDor.Debug
         {
             DateTime curDt = DateTime.Now;
             this.SwitchWriter(curDt);//写文件
-            this.DeleteOutdateLogFiles(curDt);//删除期限外的文件
+            this.DeleteOutdatedLogFiles(curDt);//删除期限外的文件
         }
         void SwitchWriter(DateTime now)
         {
             // The switch holds lockWrite, so no write or flush is on the old writer while it is
             // flushed and disposed; later ones take the new writer under the same lock.
             lock (lockWrite)
-            using (var oldwrite = this.logWriter)
+            using (var oldWriter = this.logWriter)
             {
                 var newWriter = GetWriter(now);
                 this.logWriter = newWriter;
-                oldwrite.Flush();
+                oldWriter.Flush();
             }
         }
-        void DeleteOutdateLogFiles(DateTime now)
+        void DeleteOutdatedLogFiles(DateTime now)
         {
             var logFileDir = new DirectoryInfo(Directory.GetCurrentDirectory() + "/logs");
             var files = logFileDir.GetFiles("*.log");
             // A file is removed once its creation time plus remainDays is before now. With
             // remainDays 7, a file created at 00:00 on day 1 goes in the midnight run of day 8,
             // because that run's now is just past day 8 00:00.
-            var deltefiles = files.Where(p => p.CreationTime.AddDays(config.remainDays) < now).ToList();
-            deltefiles.ForEach((p) =>
+            var deleteFiles = files.Where(p => p.CreationTime.AddDays(config.remainDays) < now).ToList();
+            deleteFiles.ForEach((p) =>
             {
                 try
                 {
@@ -291,27 +291,27 @@ namespace JalvaDor.Debug
                 {
                     case DebugLevel.Log:
                         logCount++;
-                        ReleaseFrist(logs, logmsg, logCacheCount);
+                        ReleaseFirst(logs, logmsg, logCacheCount);
                         break;
                     case DebugLevel.Info:
                         InfoCount++;
-                        ReleaseFrist(Infos, logmsg, InfoCacheCount);
+                        ReleaseFirst(Infos, logmsg, InfoCacheCount);
                         break;
                     case DebugLevel.Warning:
                         warningCount++;
-                        ReleaseFrist(warnings, logmsg, warningCacheCount);
+                        ReleaseFirst(warnings, logmsg, warningCacheCount);
                         break;
                     case DebugLevel.ImportantLog:
                         ImportantlogCount++;
-                        ReleaseFrist(ImportantLogs, logmsg, ImportantLogCaheCount);
+                        ReleaseFirst(ImportantLogs, logmsg, ImportantLogCaheCount);
                         break;
                     case DebugLevel.Error:
                         errorCount++;
-                        ReleaseFrist(errors, logmsg, errorCacheCount);
+                        ReleaseFirst(errors, logmsg, errorCacheCount);
                         break;
                     case DebugLevel.Fatal:
                         fatalCount++;
-                        ReleaseFrist(Fatals, logmsg, FatalCacheCount);
+                        ReleaseFirst(Fatals, logmsg, FatalCacheCount);
                         break;
                     default:
                         break;
@@ -323,7 +323,7 @@ namespace JalvaDor.Debug
         /// There is one enqueue per call, so one dequeue keeps Count at or under limit. With limit
         /// 100, the 101st entry drops the oldest; a limit of 0 or less keeps nothing.
         /// </summary>
-        void ReleaseFrist(Queue<LogMessage> list, LogMessage newLog, int limit)
+        void ReleaseFirst(Queue<LogMessage> list, LogMessage newLog, int limit)
         {
             list.Enqueue(newLog);
             if (list.Count > limit)

@@ -25,12 +25,12 @@ namespace JalvaDor.RabbitMQ
         private string m_routingkey;
         private bool m_mandatory;
         private string m_bodystr;
-        private IBasicProperties m_propertis;
+        private IBasicProperties m_properties;
         private ulong m_deliveryTag;
         private string m_id;
         private bool m_success;
         private bool m_isAutoFree;
-        private IDictionary<string, object> m_useradata;
+        private IDictionary<string, object> m_userData;
         private IModel m_channel;
         private bool m_noAck;
         private bool m_redelivered;
@@ -63,8 +63,8 @@ namespace JalvaDor.RabbitMQ
         }
         public IBasicProperties propertis
         {
-            get { if (isFree) throw ex; return m_propertis; }
-            set { if (isFree) throw ex; m_propertis = value; }
+            get { if (isFree) throw ex; return m_properties; }
+            set { if (isFree) throw ex; m_properties = value; }
         }
         public ulong deliveryTag
         {
@@ -90,11 +90,11 @@ namespace JalvaDor.RabbitMQ
         {
             get
             {
-                if (isFree) throw ex; return m_useradata;
+                if (isFree) throw ex; return m_userData;
             }
             set
             {
-                if (isFree) throw ex; m_useradata = value;
+                if (isFree) throw ex; m_userData = value;
             }
         }
         internal IModel channel

@@ -219,7 +219,7 @@ namespace JalvaDor.RabbitMQ
             //消息处理结果处理
             void DoAck(Message _msg, bool _success)
             {
-                _msg.success = success;
+                _msg.success = _success;
                 //有独立的发送消息回调
                 if (_msg.SendResult != null)
                 {
@@ -605,7 +605,7 @@ namespace JalvaDor.RabbitMQ
             }
             msg.isAutoFree = isAutoFree;
             bool callback = false;
-            bool ackstatue = false;
+            bool ackStatus = false;
             try
             {
                 lock (lockobj)
@@ -641,7 +641,7 @@ namespace JalvaDor.RabbitMQ
                         if (!isAsyn) 
                         {
                             msg.success = producer.WaitForConfirms();
-                            ackstatue = msg.success;
+                            ackStatus = msg.success;
                             if(!msg.success)
                             {
                                 Console.WriteLine(msg.success);
@@ -679,7 +679,7 @@ namespace JalvaDor.RabbitMQ
                 }
                 
             }
-            return ackstatue;
+            return ackStatus;
         }
         #endregion
         #region 删除操作

@@ -52,7 +52,7 @@ namespace JalvaDor.RabbitMQ
             var replyOk = channel.QueueDeclare();
             reply_queue = replyOk.QueueName;
             consumer = new EventingBasicConsumer(channel);
-            consumer.Received += Recive;
+            consumer.Received += Receive;
             channel.BasicQos(0, prefetchCount, false);
             channel.BasicConsume(reply_queue, true, consumer);
         }
@@ -61,7 +61,7 @@ namespace JalvaDor.RabbitMQ
         /// 异步管理消息
         /// 开启线程分配
         /// </summary>
-        private void Recive(object model, BasicDeliverEventArgs msg)
+        private void Receive(object model, BasicDeliverEventArgs msg)
         {
             //开启一个线程添加,必须等Call到释放之后才能从字典移除
            Task.Factory.StartNew(()=> {
@@ -79,14 +79,14 @@ namespace JalvaDor.RabbitMQ
         /// <summary>
         /// 获取返回消息
         /// </summary>
-        private string GetReplyResult(string corrlationId,int waitTime=3000)
+        private string GetReplyResult(string correlationId,int waitTime=3000)
         {
             //超时时间
             var waitTo = DateTime.Now.AddMilliseconds(waitTime);
             while (true)
             {
                 string s;
-                if (respQueue.TryRemove(corrlationId, out s))
+                if (respQueue.TryRemove(correlationId, out s))
                 {
                     return s;
                 }
