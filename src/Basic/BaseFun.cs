@@ -437,7 +437,7 @@ namespace JalvaDor.Basic
         /// </summary>
         public static double Rad(double d)
         {
-            return (double)d * Math.PI / 180.0;
+            return d * Math.PI / 180.0;
         }
 
         /// <summary>

@@ -126,7 +126,7 @@ namespace JalvaDor.Basic
                         else
                         {
                             complete = _itor.MoveNext();
-                            if (complete == true)
+                            if (complete)
                             {
                                 // Any other yielded value, null included, just pauses until the
                                 // next call.

@@ -243,7 +243,6 @@ namespace JalvaDor.DB
 
             DataSet ds = new DataSet();
             Console.WriteLine("sql:"+sql.ToString());
-            sql.ToString();
             ExecuteSql(dbbase, sql.ToString(), sqlparams, ds, againCount);
             if (ds.Tables == null || ds.Tables.Count == 0)
             {
@@ -314,7 +313,7 @@ namespace JalvaDor.DB
             MySqlProdureParameter returnParam = new MySqlProdureParameter(cmd, dbbase);
             try
             {
-                cmd.Connection = GetConnection(dbbase); ;
+                cmd.Connection = GetConnection(dbbase);
                 if (cmd.Connection.State == ConnectionState.Closed)
                 {
                     cmd.Connection.Open();

@@ -169,7 +169,6 @@ namespace JalvaDor.DB
 
              DataSet ds = new DataSet();
              Console.WriteLine("sql:" + sql.ToString());
-             sql.ToString();
              ExecuteSql(dbbase, sql.ToString(), sqlparams, ds, againCount);
              if (ds.Tables == null || ds.Tables.Count == 0)
              {
@@ -238,7 +237,7 @@ namespace JalvaDor.DB
              IProdureParameter<SQLiteCommand> returnParam = new SqliteProdureParameter(cmd, dbbase);
              try
              {
-                 cmd.Connection = GetConnection(dbbase); ;
+                 cmd.Connection = GetConnection(dbbase);
                  if (cmd.Connection.State == ConnectionState.Closed)
                  {
                      cmd.Connection.Open();
@@ -303,7 +302,7 @@ namespace JalvaDor.DB
              throw new NotSupportedException("SQLite 不支持存储过程");
          }
 
-         public override void AddParam(IProdureParameter<SQLiteCommand> spp, string paramName, object value, DbType type, System.Data.ParameterDirection pd = System.Data.ParameterDirection.Input)
+         public override void AddParam(IProdureParameter<SQLiteCommand> spp, string paramName, object value, DbType type, ParameterDirection pd = ParameterDirection.Input)
          {
              throw new NotSupportedException("SQLite 不支持存储过程");
          }

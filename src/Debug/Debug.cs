@@ -30,7 +30,7 @@ namespace JalvaDor.Debug
         /// <summary>
         /// 运行时间，每秒加1
         /// </summary>
-        static System.Threading.Timer timer;
+        static Timer timer;
         /// <summary>
         /// Rises on each sink assignment or lazy creation and falls in the finalizer; the shared
         /// timer is disposed once it reaches zero or below.
@@ -122,7 +122,7 @@ namespace JalvaDor.Debug
         /// </summary>
         static Debug()
         {
-            timer = new System.Threading.Timer(OnTimer, null, 0, 1000);
+            timer = new Timer(OnTimer, null, 0, 1000);
         }
 
         /// <summary>
@@ -135,7 +135,7 @@ namespace JalvaDor.Debug
 
         static void OnTimer(object sender)
         {
-            System.Threading.Interlocked.Increment(ref _timevalue);
+            Interlocked.Increment(ref _timevalue);
         }
         /// <summary>
         /// When a Debug object is finalized and the counter has dropped to zero or below, the
@@ -326,7 +326,7 @@ namespace JalvaDor.Debug
         /// <summary>
         /// Running stopwatches, keyed by the string form of a sequence number.
         /// </summary>
-        static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Stopwatch> sws = new System.Collections.Concurrent.ConcurrentDictionary<string, Stopwatch>();
+        static readonly ConcurrentDictionary<string, Stopwatch> sws = new ConcurrentDictionary<string, Stopwatch>();
         static long runtimeid = 0;
         /// <summary>
         /// Keys come from an atomic counter, so concurrent callers get distinct keys "1", "2" and
@@ -355,6 +355,6 @@ namespace JalvaDor.Debug
             }
             return 0;
         }
-        #endregion 函数运行时间检查
+        #endregion 运行时间检查
     }
 }

@@ -455,7 +455,7 @@ namespace JalvaDor.Debug
                 if (!(logCaching || warningCaching || errorCaching || InfoCaching || ImportantlogCaching || fatalCache))
                     break;
                 // Reset so that the next pass can pick any remaining head.
-                tmpCacheid = long.MaxValue;
+                tmpCacheid = ulong.MaxValue;
             }
             // Records the last id of each whole snapshot, including levels that were not printed.
             setlogsId(tmplogs, tmpinfos, tmpwarnings, tmpimportantLogs, tmperrors, tmpfatal);

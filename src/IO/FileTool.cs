@@ -61,9 +61,7 @@ namespace JalvaDor.IO
                 isEnd = isEnd || rdstrm.Peek() < 0;
                 //关流
                 ws.Dispose();
-                ws.Close();
                 m.Dispose();
-                m.Close();
                 ind++;
                 if (isEnd)
                 {
@@ -73,7 +71,6 @@ namespace JalvaDor.IO
 
             //释放流
             rdstrm.Dispose();
-            rdstrm.Close();
 
             return true;
         }

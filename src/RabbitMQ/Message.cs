@@ -53,8 +53,8 @@ namespace JalvaDor.RabbitMQ
         }
         public byte[] body
         {
-            get { if (isFree) throw ex; return bodystr == null ? null : UTF8Encoding.UTF8.GetBytes(bodystr); }
-            set { if (isFree) throw ex; bodystr = UTF8Encoding.UTF8.GetString(value); }
+            get { if (isFree) throw ex; return bodystr == null ? null : Encoding.UTF8.GetBytes(bodystr); }
+            set { if (isFree) throw ex; bodystr = Encoding.UTF8.GetString(value); }
         }
         public string bodystr
         {

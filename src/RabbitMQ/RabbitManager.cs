@@ -146,7 +146,7 @@ namespace JalvaDor.RabbitMQ
         /// <summary>
         /// 链接阻塞事件
         /// </summary>
-        private void ConnectionBlockedEventHandler(object sender, global::RabbitMQ.Client.Events.ConnectionBlockedEventArgs args)
+        private void ConnectionBlockedEventHandler(object sender, ConnectionBlockedEventArgs args)
         {
             Debug.Debug.Fatal("RabbitMQ 消息阻塞,链接被禁用!"+args.Reason);
         }
@@ -363,9 +363,9 @@ namespace JalvaDor.RabbitMQ
         /// <summary>
         /// 声明队列(主动生成的队列名称系统负责<生产者)
         /// </summary>
-        public global::RabbitMQ.Client.QueueDeclareOk DeclareQueue()
+        public QueueDeclareOk DeclareQueue()
         {
-            global::RabbitMQ.Client.QueueDeclareOk info = null;
+            QueueDeclareOk info = null;
             lock (lockobj)
             {
                 try

@@ -69,7 +69,7 @@ namespace JalvaDor.Time
         }
 
         //用于获取1970年的偏移量
-        static readonly DateTime _startTime = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1, 0, 0, 0, 0));
+        static readonly DateTime _startTime = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1, 0, 0, 0, 0));
 
         /// <summary>
         /// 转换成时间戳
@@ -127,7 +127,7 @@ namespace JalvaDor.Time
             var min = (byte)time.Minute;
             var second = (byte)time.Second;
             var millisecond = (ushort)time.Millisecond;
-            hour = (year % 100) * 1000000 + dayofyear * 24 + hour;
+            hour = (year % 100) * CustomTime.weight + dayofyear * 24 + hour;
             return new CustomTime(hour, min, second, millisecond);
         }
 
@@ -164,7 +164,7 @@ namespace JalvaDor.Time
                     formatstr = string.Format("HH{0}mm{0}ss", timeformat);
                     break;
                 case TimeStyle.fff:
-                    formatstr = string.Format("fff");
+                    formatstr = "fff";
                     break;
             }
             return time.ToString(formatstr);
